@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Text;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
+using SkiaSharp;
 
 
 /// <summary>
@@ -60,6 +62,13 @@ class CDotNetAtom : ProteinInsightInterface.IAtom
         {
             // The value is read live through the pointer each time, never cached.
             return m_pAtom->m_iNum;
+        }
+    }
+    public unsafe virtual string Name
+    {
+        get
+        {
+            return new string(m_pAtom->m_szAtomName.GetString());
         }
     }
     public unsafe virtual string ResidueName
@@ -158,11 +167,19 @@ class CDotNetAtom : ProteinInsightInterface.IAtom
     {
         return m_pAtom;
     }
+
+    public unsafe virtual void SetSelect(Boolean select, Boolean bNeedUpdate)
+    {
+        m_pAtom->m_bSelect = select ? 1 : 0;
+        if (m_pResidue != null)
+            m_pResidue.UpdateSelect(bNeedUpdate);
+        else
+            m_pChain.UpdateSelect(bNeedUpdate);
+    }
 }
 
 /// <summary>
-/// Managed view of one native residue. The atom list and the special-atom array are not filled by
-/// the code shown, so they stay null until something else assigns them.
+/// Managed view of one native residue. Init fills the atom list and the special-atom array.
 /// </summary>
 [Serializable]
 class CDotNetResidue : ProteinInsightInterface.IResidue
@@ -174,6 +191,7 @@ class CDotNetResidue : ProteinInsightInterface.IResidue
     /// Fixed slots used by the accessors below: 0 is N, 1 is Ca, 2 is Cb, 3 is C and 4 is O.
     /// </summary>
     CDotNetAtom[] m_arrayAtomSpecial;
+    static readonly String[] s_specialAtomNames = { "N", "CA", "CB", "C", "O" };
 
     unsafe CResidue* m_pResidue;
     CDotNetChain m_pChain;
@@ -188,6 +206,40 @@ class CDotNetResidue : ProteinInsightInterface.IResidue
         m_pChain = pChain;
         m_pPDB = (CDotNetPDB)pChain.ParentPDB;
         m_bNeedUpdateSelect = true;
+    }
+
+    /// <summary>
+    /// Wraps the native atoms; a special-atom slot stays null when the residue lacks that atom.
+    /// </summary>
+    public unsafe virtual void Init()
+    {
+        m_arrayAtoms = new List<ProteinInsightInterface.IAtom>();
+        m_arrayAtomSpecial = new CDotNetAtom[s_specialAtomNames.Length];
+        for (int i = 0; i < m_pResidue->m_arrayAtom.Count; i++)
+        {
+            CDotNetAtom atom = new CDotNetAtom(m_pResidue->m_arrayAtom[i], this);
+            atom.Init();
+            m_arrayAtoms.Add(atom);
+            int special = Array.IndexOf(s_specialAtomNames, atom.Name);
+            if (special >= 0)
+                m_arrayAtomSpecial[special] = atom;
+        }
+    }
+
+    public unsafe virtual string Name
+    {
+        get
+        {
+            return new string(m_pResidue->m_szResidueName.GetString());
+        }
+    }
+
+    public unsafe virtual ProteinInsightInterface.IResidue.ISSType SSType
+    {
+        get
+        {
+            return (ProteinInsightInterface.IResidue.ISSType)m_pResidue->m_eSSType;
+        }
     }
 
     public unsafe virtual string NameOneChar
@@ -273,11 +325,28 @@ class CDotNetResidue : ProteinInsightInterface.IResidue
     {
         return m_pResidue;
     }
+
+    public virtual void SetSelect(Boolean select, Boolean bNeedUpdate)
+    {
+        m_bNeedUpdateSelect = false;
+        foreach (CDotNetAtom atom in m_arrayAtoms)
+            atom.SetSelect(select, false);
+        m_bNeedUpdateSelect = true;
+        UpdateSelect(bNeedUpdate);
+    }
+
+    /// <summary>
+    /// Passes an update up to the workspace, which refreshes the renderer unless this or an outer
+    /// SetSelect holds its m_bNeedUpdateSelect down.
+    /// </summary>
+    internal void UpdateSelect(Boolean bNeedUpdate)
+    {
+        m_pChain.UpdateSelect(bNeedUpdate && m_bNeedUpdateSelect);
+    }
 }
 
 /// <summary>
-/// Managed view of one native chain. Its residue and atom lists are not filled here, so the queries
-/// below throw if they run before the lists are assigned.
+/// Managed view of one native chain. Init fills its residue and atom lists.
 /// </summary>
 [Serializable]
 class CDotNetChain : ProteinInsightInterface.IChain
@@ -297,6 +366,37 @@ class CDotNetChain : ProteinInsightInterface.IChain
         m_pModel = pModel;
         m_pPDB = (CDotNetPDB)pModel.ParentPDB;
         m_bNeedUpdateSelect = true;
+    }
+
+    /// <summary>
+    /// The chain's atoms are its residues' atoms; its HET atoms belong to no residue.
+    /// </summary>
+    public unsafe virtual void Init()
+    {
+        m_arrayResidues = new List<ProteinInsightInterface.IResidue>();
+        m_arrayAtoms = new List<ProteinInsightInterface.IAtom>();
+        m_arrayHETAtoms = new List<ProteinInsightInterface.IAtom>();
+        for (int i = 0; i < m_pChain->m_arrayResidue.Count; i++)
+        {
+            CDotNetResidue residue = new CDotNetResidue(m_pChain->m_arrayResidue[i], this);
+            residue.Init();
+            m_arrayResidues.Add(residue);
+            m_arrayAtoms.AddRange(residue.Atoms);
+        }
+        for (int i = 0; i < m_pChain->m_arrayHETAtom.Count; i++)
+        {
+            CDotNetAtom atom = new CDotNetAtom(m_pChain->m_arrayHETAtom[i], this);
+            atom.Init();
+            m_arrayHETAtoms.Add(atom);
+        }
+    }
+
+    public unsafe virtual string ID
+    {
+        get
+        {
+            return new string(m_pChain->m_chainID, 1);
+        }
     }
 
     public unsafe virtual string PDBID
@@ -408,6 +508,22 @@ class CDotNetChain : ProteinInsightInterface.IChain
             return System.Convert.ToBoolean(m_pChain->m_bDNA);
         }
     }
+
+    public virtual void SetSelect(Boolean select, Boolean bNeedUpdate)
+    {
+        m_bNeedUpdateSelect = false;
+        foreach (CDotNetAtom atom in m_arrayAtoms)
+            atom.SetSelect(select, false);
+        foreach (CDotNetAtom atom in m_arrayHETAtoms)
+            atom.SetSelect(select, false);
+        m_bNeedUpdateSelect = true;
+        UpdateSelect(bNeedUpdate);
+    }
+
+    internal void UpdateSelect(Boolean bNeedUpdate)
+    {
+        m_pModel.UpdateSelect(bNeedUpdate && m_bNeedUpdateSelect);
+    }
 }
 
 /// <summary>
@@ -426,6 +542,17 @@ class CDotNetModel : ProteinInsightInterface.IModel
         m_pModel = pModel;
         m_pPDB = pdb;
         m_bNeedUpdateSelect = true;
+    }
+
+    public unsafe virtual void Init()
+    {
+        m_arrayListChains = new List<ProteinInsightInterface.IChain>();
+        for (int i = 0; i < m_pModel->m_arrayChain.Count; i++)
+        {
+            CDotNetChain chain = new CDotNetChain(m_pModel->m_arrayChain[i], this);
+            chain.Init();
+            m_arrayListChains.Add(chain);
+        }
     }
 
     public unsafe virtual int Num
@@ -464,6 +591,20 @@ class CDotNetModel : ProteinInsightInterface.IModel
                 return chain;
         }
         return null;
+    }
+
+    public virtual void SetSelect(Boolean select, Boolean bNeedUpdate)
+    {
+        m_bNeedUpdateSelect = false;
+        foreach (CDotNetChain chain in m_arrayListChains)
+            chain.SetSelect(select, false);
+        m_bNeedUpdateSelect = true;
+        UpdateSelect(bNeedUpdate);
+    }
+
+    internal void UpdateSelect(Boolean bNeedUpdate)
+    {
+        m_pPDB.UpdateSelect(bNeedUpdate && m_bNeedUpdateSelect);
     }
 }
 
@@ -870,8 +1011,7 @@ class CDotNetProperty : ProteinInsightInterface.IProperty
 }
 
 /// <summary>
-/// Managed view of one selection. The property objects and the atom list are not created in the
-/// code shown, so their accessors return null until they are assigned.
+/// Managed view of one selection. Init creates the property objects and the atom list.
 /// </summary>
 [Serializable]
 class CDotNetSelection : ProteinInsightInterface.IVP
@@ -893,6 +1033,31 @@ class CDotNetSelection : ProteinInsightInterface.IVP
     {
         m_pSelectionDisplay = pSelectionDisplay;
         m_bSelectionUsed = false;
+    }
+
+    /// <summary>
+    /// The atom list holds the workspace's own wrappers, looked up by the native atoms they wrap.
+    /// </summary>
+    unsafe public virtual void Init(Dictionary<IntPtr, ProteinInsightInterface.IAtom> workspaceAtoms)
+    {
+        m_property = new CDotNetProperty(m_pSelectionDisplay);
+        m_property.Init();
+        m_propertyWireframe = new CDotNetPropertyWireframe(m_pSelectionDisplay);
+        m_propertyWireframe.Init();
+        m_propertyStick = new CDotNetPropertyStick(m_pSelectionDisplay);
+        m_propertyStick.Init();
+        m_propertySpaceFill = new CDotNetPropertySpaceFill(m_pSelectionDisplay);
+        m_propertySpaceFill.Init();
+        m_propertyBallnStick = new CDotNetPropertyBallnStick(m_pSelectionDisplay);
+        m_propertyBallnStick.Init();
+        m_propertyRibbon = new CDotNetPropertyRibbon(m_pSelectionDisplay);
+        m_propertyRibbon.Init();
+        m_propertySurface = new CDotNetPropertySurface(m_pSelectionDisplay);
+        m_propertySurface.Init();
+
+        m_arrayAtoms = new List<ProteinInsightInterface.IAtom>();
+        for (int i = 0; i < m_pSelectionDisplay->m_arrayAtom.Count; i++)
+            m_arrayAtoms.Add(workspaceAtoms[(IntPtr)m_pSelectionDisplay->m_arrayAtom[i]]);
     }
 
     public virtual ProteinInsightInterface.IProperty Property
@@ -972,6 +1137,10 @@ class CDotNetSelection : ProteinInsightInterface.IVP
         get
         {
             return Convert.ToBoolean(m_pSelectionDisplay->m_bSelect);
+        }
+        set
+        {
+            m_pSelectionDisplay->m_bSelect = value ? 1 : 0;
         }
     }
 
@@ -1194,7 +1363,29 @@ partial class CDotNetMovie : ProteinInsightInterface.IMovie
         m_fps = fps;
     }
 
+    /// <summary>
+    /// Draws the caption, centred across, on an image of the movie's size, and saves it as a PNG
+    /// beside the movie file as the next pending frame image, shown for the given frame count.
+    /// </summary>
     public virtual void Caption(String strCaption, int frame, ProteinInsightInterface.IMovie.ICaptionPosition pos, String fontFamily, int fontHeight)
     {
+        string filename = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(m_movieFilename)),
+            Path.GetFileNameWithoutExtension(m_movieFilename) + "_" + m_listImageFilename.Count + ".png");
+        float y = pos == ProteinInsightInterface.IMovie.ICaptionPosition.Top ? fontHeight
+                : pos == ProteinInsightInterface.IMovie.ICaptionPosition.Center ? (m_height + fontHeight) / 2f
+                : m_height - fontHeight / 2f;
+
+        using (SKBitmap bitmap = new SKBitmap(m_width, m_height))
+        using (SKCanvas canvas = new SKCanvas(bitmap))
+        using (SKFont font = new SKFont(SKTypeface.FromFamilyName(fontFamily), fontHeight))
+        using (SKPaint paint = new SKPaint { Color = SKColors.White, IsAntialias = true })
+        using (FileStream stream = File.Create(filename))
+        {
+            canvas.Clear(SKColors.Black);
+            canvas.DrawText(strCaption, m_width / 2f, y, SKTextAlign.Center, font, paint);
+            bitmap.Encode(stream, SKEncodedImageFormat.Png, 100);
+        }
+        m_listImageFilename.Add(filename);
+        m_listImageFrame.Add(frame);
     }
 }
