@@ -3,7 +3,6 @@ using ProteinInsightInterface;
 using SkiaSharp;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -284,9 +283,10 @@ public unsafe class JobTests : IDisposable
     [Fact]
     public void Idle()
     {
-        Stopwatch watch = Stopwatch.StartNew();
+        // Idle's own clock: Environment.TickCount is coarser than a Stopwatch on Linux.
+        long start = Environment.TickCount64;
         m_proteinInsight.Idle(50);
-        Assert.True(watch.ElapsedMilliseconds >= 50);
+        Assert.True(Environment.TickCount64 - start >= 50);
     }
 
     [Fact]
