@@ -87,7 +87,6 @@ public static unsafe class CPDBFile
                 }
                 atom->m_bSideChain = Array.IndexOf(s_mainChain, new string(atom->m_szAtomName.GetString())) < 0 ? 1 : 0;
                 residue->m_arrayAtom.Add(atom);
-                chain->m_arrayAtom.Add(atom);
             }
         }
         pdb->m_szPDBID = CString.From(id);
