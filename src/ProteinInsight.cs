@@ -712,7 +712,7 @@ partial class CDotNetPDB : ProteinInsightInterface.IPDB
 
         foreach (ProteinInsightInterface.IModel model in this.m_arrayListModels)
         {
-            CDotNetChain chain = (CDotNetChain)model.GetChain(chainID);
+            ProteinInsightInterface.IChain chain = model.GetChain(chainID);
             if (chain != null)
                 chains.Add(chain);
         }
@@ -874,7 +874,7 @@ class CDotNetPropertyRibbon : ProteinInsightInterface.IPropertyRibbon
     {
         get
         {
-            return (ProteinInsightInterface.IPropertyHelix)m_propertyHelix;
+            return m_propertyHelix;
         }
     }
 
@@ -882,7 +882,7 @@ class CDotNetPropertyRibbon : ProteinInsightInterface.IPropertyRibbon
     {
         get
         {
-            return (ProteinInsightInterface.IPropertySheet)m_propertySheet;
+            return m_propertySheet;
         }
     }
 
@@ -890,7 +890,7 @@ class CDotNetPropertyRibbon : ProteinInsightInterface.IPropertyRibbon
     {
         get
         {
-            return (ProteinInsightInterface.IPropertyCoil)m_propertyCoil;
+            return m_propertyCoil;
         }
     }
 }
@@ -966,11 +966,11 @@ class CDotNetProperty : ProteinInsightInterface.IProperty
 
         CDotNetClipping c = new CDotNetClipping(m_pSelectionDisplay, 1);
         c.Init();
-        m_arrayClippings[0] = (ProteinInsightInterface.IClipping)c;
+        m_arrayClippings[0] = c;
 
         c = new CDotNetClipping(m_pSelectionDisplay, 2);
         c.Init();
-        m_arrayClippings[1] = (ProteinInsightInterface.IClipping)c;
+        m_arrayClippings[1] = c;
 
         m_annotationVP = new CDotNetAnnotation(m_pSelectionDisplay, 0);
         m_annotationAtom = new CDotNetAnnotation(m_pSelectionDisplay, 1);
@@ -1064,7 +1064,7 @@ class CDotNetSelection : ProteinInsightInterface.IVP
     {
         get
         {
-            return (ProteinInsightInterface.IProperty)m_property;
+            return m_property;
         }
     }
 
@@ -1072,7 +1072,7 @@ class CDotNetSelection : ProteinInsightInterface.IVP
     {
         get
         {
-            return (ProteinInsightInterface.IPropertyWireframe)m_propertyWireframe;
+            return m_propertyWireframe;
         }
     }
 
@@ -1080,7 +1080,7 @@ class CDotNetSelection : ProteinInsightInterface.IVP
     {
         get
         {
-            return (ProteinInsightInterface.IPropertyStick)m_propertyStick;
+            return m_propertyStick;
         }
     }
 
@@ -1088,7 +1088,7 @@ class CDotNetSelection : ProteinInsightInterface.IVP
     {
         get
         {
-            return (ProteinInsightInterface.IPropertySpaceFill)m_propertySpaceFill;
+            return m_propertySpaceFill;
         }
     }
 
@@ -1096,7 +1096,7 @@ class CDotNetSelection : ProteinInsightInterface.IVP
     {
         get
         {
-            return (ProteinInsightInterface.IPropertyBallnStick)m_propertyBallnStick;
+            return m_propertyBallnStick;
         }
     }
 
@@ -1104,7 +1104,7 @@ class CDotNetSelection : ProteinInsightInterface.IVP
     {
         get
         {
-            return (ProteinInsightInterface.IPropertyRibbon)m_propertyRibbon;
+            return m_propertyRibbon;
         }
     }
 
@@ -1112,7 +1112,7 @@ class CDotNetSelection : ProteinInsightInterface.IVP
     {
         get
         {
-            return (ProteinInsightInterface.IPropertySurface)m_propertySurface;
+            return m_propertySurface;
         }
     }
 
@@ -1222,11 +1222,11 @@ class CDotNetPropertyScene : ProteinInsightInterface.IPropertyScene
 
         CDotNetLight l = new CDotNetLight(0);
         l.Init();
-        m_arrayLights[0] = (ProteinInsightInterface.ILight)l;
+        m_arrayLights[0] = l;
 
         l = new CDotNetLight(1);
         l.Init();
-        m_arrayLights[1] = (ProteinInsightInterface.ILight)l;
+        m_arrayLights[1] = l;
     }
 
     public unsafe virtual string BackgroundTextureFilename
