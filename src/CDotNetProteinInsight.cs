@@ -123,10 +123,10 @@ internal partial class CDotNetProteinInsight : IProteinInsight, IDisposable
         // The cached structure and view wrappers are rebuilt, so IPDB objects the caller held from
         // before may no longer be in PDBs.
         this.Init();
-        CProteinVistaRenderer* protein_vista_renderer = CProteinVistaApp._pInstance->GetProteinVistaRenderer();
-        if (protein_vista_renderer != null)
+        CProteinVistaRenderer* pProteinVistaRenderer = CProteinVistaApp._pInstance->GetProteinVistaRenderer();
+        if (pProteinVistaRenderer != null)
         {
-            ((CD3DApplication*)protein_vista_renderer)->DisplayStatistics();
+            ((CD3DApplication*)pProteinVistaRenderer)->DisplayStatistics();
         }
         // Pumping messages lets the viewer repaint before control returns to the plug-in.
         CProteinVistaApp._pInstance->PumpMessage();
@@ -241,10 +241,10 @@ internal partial class CDotNetProteinInsight : IProteinInsight, IDisposable
 
     public virtual unsafe void UpdateSelect()
     {
-        CProteinVistaRenderer* protein_vista_renderer = CProteinVistaApp._pInstance->GetProteinVistaRenderer();
-        if (protein_vista_renderer != null)
+        CProteinVistaRenderer* pProteinVistaRenderer = CProteinVistaApp._pInstance->GetProteinVistaRenderer();
+        if (pProteinVistaRenderer != null)
         {
-            protein_vista_renderer->UpdateResidueSelect();
+            pProteinVistaRenderer->UpdateResidueSelect();
         }
         CProteinVistaRenderer* pRenderer = CProteinVistaApp._pInstance->GetProteinVistaRenderer();
         if (pRenderer != null)
@@ -362,11 +362,11 @@ internal partial class CDotNetProteinInsight : IProteinInsight, IDisposable
     {
         // Elapsed time is measured in unsigned ticks, so the subtraction still gives the right
         // interval when Environment.TickCount wraps past Int32.MaxValue.
-        uint num = (uint)Environment.TickCount;
-        CProteinVistaRenderer* protein_vista_renderer = CProteinVistaApp._pInstance->GetProteinVistaRenderer();
-        if (protein_vista_renderer != null)
+        uint startTick = (uint)Environment.TickCount;
+        CProteinVistaRenderer* pProteinVistaRenderer = CProteinVistaApp._pInstance->GetProteinVistaRenderer();
+        if (pProteinVistaRenderer != null)
         {
-            ((CD3DApplication*)protein_vista_renderer)->DisplayStatistics();
+            ((CD3DApplication*)pProteinVistaRenderer)->DisplayStatistics();
         }
         CProteinVistaApp._pInstance->PumpMessage();
         // The loop pumps messages at least once, even for zero or negative milliseconds, and keeps
@@ -376,7 +376,7 @@ internal partial class CDotNetProteinInsight : IProteinInsight, IDisposable
         {
             CProteinVistaApp._pInstance->MessagePump();
         }
-        while ((uint)Environment.TickCount - num <= millisecond);
+        while ((uint)Environment.TickCount - startTick <= millisecond);
     }
 
     public virtual IPropertyScene Property => this.m_pPropertyScene;
@@ -385,9 +385,9 @@ internal partial class CDotNetProteinInsight : IProteinInsight, IDisposable
 
     public virtual unsafe Device GetDirect3DDevice9()
     {
-        CProteinVistaRenderer* protein_vista_renderer = CProteinVistaApp._pInstance->GetProteinVistaRenderer();
+        CProteinVistaRenderer* pProteinVistaRenderer = CProteinVistaApp._pInstance->GetProteinVistaRenderer();
         // A new managed Device wrapper is made around the renderer's native device pointer on each
         // call; null means no renderer exists yet.
-        return (protein_vista_renderer != null) ? new Device((IntPtr)protein_vista_renderer->m_pd3dDevice) : null;
+        return (pProteinVistaRenderer != null) ? new Device((IntPtr)pProteinVistaRenderer->m_pd3dDevice) : null;
     }
 }

@@ -1150,14 +1150,13 @@ class CDotNetSelection : ProteinInsightInterface.IVP
         // steps after that match CDotNetPDB.MoveCenter.
         Select = true;
 
-        CProteinVistaRenderer* pProteinVistaRenderer;
         CView* p = Module1.GetActiveView();
         if (p != null)
         {
             Module1.SendMessageA(p->m_hWnd, 273u, 40417u, 0);
         }
 
-        pProteinVistaRenderer = Module1.GetProteinVistaRenderer();
+        CProteinVistaRenderer* pProteinVistaRenderer = Module1.GetProteinVistaRenderer();
         if (pProteinVistaRenderer != null)
         {
             pProteinVistaRenderer->UpdateCameraPosition();
@@ -1233,10 +1232,10 @@ class CDotNetPropertyScene : ProteinInsightInterface.IPropertyScene
     {
         get
         {
-            CProteinVistaRenderer* ptr_glsphericalview = Module1.GetProteinVistaRenderer();
-            if (ptr_glsphericalview != null)
+            CProteinVistaRenderer* pProteinVistaRenderer = Module1.GetProteinVistaRenderer();
+            if (pProteinVistaRenderer != null)
             {
-                return new string(ptr_glsphericalview->m_sRenderStyle->m_szBackground.GetString());
+                return new string(pProteinVistaRenderer->m_sRenderStyle->m_szBackground.GetString());
             }
             // Returns null when no renderer exists, so callers must check for null before using
             // the name.
@@ -1290,16 +1289,15 @@ class CDotNetPropertyScene : ProteinInsightInterface.IPropertyScene
 
     public unsafe virtual void CameraAnimation(ProteinInsightInterface.IVP vp, float time)
     {
-        CDotNetSelection c;
         CProteinVistaRenderer* pProteinVistaRenderer = Module1.GetProteinVistaRenderer();
         if (pProteinVistaRenderer != null)
         {
-            c = vp as CDotNetSelection;
+            CDotNetSelection selection = vp as CDotNetSelection;
             // Any selection that is not a CDotNetSelection, and null as well, is skipped without a
             // camera move.
-            if (c != null)
+            if (selection != null)
             {
-                pProteinVistaRenderer->ViewAll(&c.m_pSelectionDisplay->m_sphere, time);
+                pProteinVistaRenderer->ViewAll(&selection.m_pSelectionDisplay->m_sphere, time);
             }
         }
     }
