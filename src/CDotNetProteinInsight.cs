@@ -19,9 +19,8 @@ internal partial class CDotNetProteinInsight : IProteinInsight, IDisposable
         // The movie object is created once per instance; it is not rebuilt when the workspace is.
         if (this.m_pMovie == null)
         {
-            CDotNetMovie movie = new CDotNetMovie();
-            this.m_pMovie = movie;
-            movie.Init();
+            this.m_pMovie = new CDotNetMovie();
+            this.m_pMovie.Init();
         }
     }
 
@@ -74,9 +73,8 @@ internal partial class CDotNetProteinInsight : IProteinInsight, IDisposable
         }
         if (this.m_pPropertyScene == null)
         {
-            CDotNetPropertyScene scene = new CDotNetPropertyScene();
-            this.m_pPropertyScene = scene;
-            scene.Init();
+            this.m_pPropertyScene = new CDotNetPropertyScene();
+            this.m_pPropertyScene.Init();
         }
         if (this.m_arrayPDB == null)
         {
@@ -164,9 +162,8 @@ internal partial class CDotNetProteinInsight : IProteinInsight, IDisposable
         {
             // An empty configured folder is reported as null rather than as an empty string; the
             // same rule applies to the folder properties below.
-            bool isEmpty = CProteinVistaApp._pInstance->m_State.m_sPlugInDir.IsEmpty();
-            return (isEmpty != true) ? new string(CProteinVistaApp._pInstance->m_State.m_sPlugInDir.GetString())
-                                     : null;
+            return CProteinVistaApp._pInstance->m_State.m_sPlugInDir.IsEmpty() ? null
+                 : new string(CProteinVistaApp._pInstance->m_State.m_sPlugInDir.GetString());
         }
     }
 
@@ -174,9 +171,8 @@ internal partial class CDotNetProteinInsight : IProteinInsight, IDisposable
     {
         get
         {
-            bool isEmpty = CProteinVistaApp._pInstance->m_State.m_sPlugInPath.IsEmpty();
-            return (isEmpty != true) ? new string(CProteinVistaApp._pInstance->m_State.m_sPlugInPath.GetString())
-                                     : null;
+            return CProteinVistaApp._pInstance->m_State.m_sPlugInPath.IsEmpty() ? null
+                 : new string(CProteinVistaApp._pInstance->m_State.m_sPlugInPath.GetString());
         }
     }
 
@@ -184,9 +180,8 @@ internal partial class CDotNetProteinInsight : IProteinInsight, IDisposable
     {
         get
         {
-            bool isEmpty = CProteinVistaApp._pInstance->m_State.m_sProteinInsightDir.IsEmpty();
-            return (isEmpty != true) ? new string(CProteinVistaApp._pInstance->m_State.m_sProteinInsightDir.GetString())
-                                     : null;
+            return CProteinVistaApp._pInstance->m_State.m_sProteinInsightDir.IsEmpty() ? null
+                 : new string(CProteinVistaApp._pInstance->m_State.m_sProteinInsightDir.GetString());
         }
     }
 
@@ -194,8 +189,8 @@ internal partial class CDotNetProteinInsight : IProteinInsight, IDisposable
     {
         get
         {
-            bool isEmpty = CProteinVistaApp._pInstance->m_State.m_sPDBDir.IsEmpty();
-            return (isEmpty != true) ? new string(CProteinVistaApp._pInstance->m_State.m_sPDBDir.GetString()) : null;
+            return CProteinVistaApp._pInstance->m_State.m_sPDBDir.IsEmpty() ? null
+                 : new string(CProteinVistaApp._pInstance->m_State.m_sPDBDir.GetString());
         }
     }
 
@@ -203,9 +198,8 @@ internal partial class CDotNetProteinInsight : IProteinInsight, IDisposable
     {
         get
         {
-            bool isEmpty = CProteinVistaApp._pInstance->m_State.m_sWorkspaceDir.IsEmpty();
-            return (isEmpty != true) ? new string(CProteinVistaApp._pInstance->m_State.m_sWorkspaceDir.GetString())
-                                     : null;
+            return CProteinVistaApp._pInstance->m_State.m_sWorkspaceDir.IsEmpty() ? null
+                 : new string(CProteinVistaApp._pInstance->m_State.m_sWorkspaceDir.GetString());
         }
     }
 
@@ -213,8 +207,8 @@ internal partial class CDotNetProteinInsight : IProteinInsight, IDisposable
     {
         get
         {
-            bool isEmpty = CProteinVistaApp._pInstance->m_State.m_sMovieDir.IsEmpty();
-            return (isEmpty != true) ? new string(CProteinVistaApp._pInstance->m_State.m_sMovieDir.GetString()) : null;
+            return CProteinVistaApp._pInstance->m_State.m_sMovieDir.IsEmpty() ? null
+                 : new string(CProteinVistaApp._pInstance->m_State.m_sMovieDir.GetString());
         }
     }
 
