@@ -220,12 +220,9 @@ internal partial class CDotNetProteinInsight : IProteinInsight, IDisposable
         this.m_bNeedUpdateSelect = false;
         // m_arrayPDB is null until WorkspaceInit runs and again after WorkspaceDestroy, and
         // SetSelect throws in either state.
-        using (List<IPDB>.Enumerator enumerator = this.m_arrayPDB.GetEnumerator())
+        foreach (CDotNetPDB pdb in this.m_arrayPDB)
         {
-            while (enumerator.MoveNext())
-            {
-                ((CDotNetPDB)enumerator.Current).SetSelect(select, false);
-            }
+            pdb.SetSelect(select, false);
         }
         // The flag must be restored before UpdateSelect, or later single-item selections would
         // skip their updates.
@@ -255,12 +252,9 @@ internal partial class CDotNetProteinInsight : IProteinInsight, IDisposable
         this.SetSelect(false, false);
         // A null list throws here after the existing selection has already been cleared; an empty
         // list produces a view from an empty selection.
-        using (List<IAtom>.Enumerator enumerator = atoms.GetEnumerator())
+        foreach (IAtom atom in atoms)
         {
-            while (enumerator.MoveNext())
-            {
-                enumerator.Current.SetSelect(true, true);
-            }
+            atom.SetSelect(true, true);
         }
         return this.AddVP(displayStyle);
     }
@@ -275,12 +269,9 @@ internal partial class CDotNetProteinInsight : IProteinInsight, IDisposable
     public virtual IVP AddVP(List<IResidue> residues, IProteinInsight.IDisplayStyle displayStyle)
     {
         this.SetSelect(false, false);
-        using (List<IResidue>.Enumerator enumerator = residues.GetEnumerator())
+        foreach (IResidue residue in residues)
         {
-            while (enumerator.MoveNext())
-            {
-                enumerator.Current.SetSelect(true, true);
-            }
+            residue.SetSelect(true, true);
         }
         return this.AddVP(displayStyle);
     }
@@ -295,12 +286,9 @@ internal partial class CDotNetProteinInsight : IProteinInsight, IDisposable
     public virtual IVP AddVP(List<IChain> chains, IProteinInsight.IDisplayStyle displayStyle)
     {
         this.SetSelect(false, false);
-        using (List<IChain>.Enumerator enumerator = chains.GetEnumerator())
+        foreach (IChain chain in chains)
         {
-            while (enumerator.MoveNext())
-            {
-                enumerator.Current.SetSelect(true, true);
-            }
+            chain.SetSelect(true, true);
         }
         return this.AddVP(displayStyle);
     }
@@ -315,12 +303,9 @@ internal partial class CDotNetProteinInsight : IProteinInsight, IDisposable
     public virtual IVP AddVP(List<IModel> models, IProteinInsight.IDisplayStyle displayStyle)
     {
         this.SetSelect(false, false);
-        using (List<IModel>.Enumerator enumerator = models.GetEnumerator())
+        foreach (IModel model in models)
         {
-            while (enumerator.MoveNext())
-            {
-                enumerator.Current.SetSelect(true, true);
-            }
+            model.SetSelect(true, true);
         }
         return this.AddVP(displayStyle);
     }
@@ -335,12 +320,9 @@ internal partial class CDotNetProteinInsight : IProteinInsight, IDisposable
     public virtual IVP AddVP(List<IPDB> pdbs, IProteinInsight.IDisplayStyle displayStyle)
     {
         this.SetSelect(false, false);
-        using (List<IPDB>.Enumerator enumerator = pdbs.GetEnumerator())
+        foreach (IPDB pdb in pdbs)
         {
-            while (enumerator.MoveNext())
-            {
-                enumerator.Current.SetSelect(true, true);
-            }
+            pdb.SetSelect(true, true);
         }
         return this.AddVP(displayStyle);
     }
