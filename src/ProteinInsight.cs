@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
 using Microsoft.DirectX;
-using Microsoft.DirectX.Direct3D;
 using SkiaSharp;
 
 
