@@ -14,13 +14,13 @@ using DisplayStyle = ProteinInsightInterface.IProteinInsight.IDisplayStyle;
 /// <summary>
 /// Each test opens sample.pdb in a new viewer and hands it to the plug-in layer, as a host does.
 /// </summary>
-public unsafe class JobTests : IDisposable
+public unsafe class ProteinInsightTests : IDisposable
 {
     private static readonly string s_sample = Path.Combine(AppContext.BaseDirectory, "sample.pdb");
     private readonly CProteinVistaApp* m_pApp;
     private readonly CDotNetProteinInsight m_proteinInsight = new CDotNetProteinInsight();
 
-    public JobTests()
+    public ProteinInsightTests()
     {
         m_pApp = CProteinVistaApp.Start();
         m_pApp->OpenPDB(s_sample);
