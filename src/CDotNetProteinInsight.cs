@@ -137,7 +137,7 @@ internal partial class CDotNetProteinInsight : IProteinInsight, IDisposable
         CView* activeView = CProteinVistaApp._pInstance->GetActiveView();
         if (activeView != null)
         {
-            CFrameWnd* parentFrame = (CFrameWnd*)activeView->GetParent();
+            CFrameWnd* parentFrame = activeView->GetParent();
             if (parentFrame != null)
             {
                 // The window message is sent to the frame holding the active view; with no active
